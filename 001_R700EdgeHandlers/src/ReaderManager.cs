@@ -187,6 +187,8 @@ public class ReaderManager : IDisposable
             return true;
         if (!old.Antennas.SequenceEqual(newSettings.Antennas))
             return true;
+        if (old.EnableGpioMonitoring != newSettings.EnableGpioMonitoring)
+            return true;
 
         return false;
     }

@@ -32,6 +32,7 @@ public class TagEventService : BackgroundService
     {
         // Subscribe to tag read events
         _readerManager.TagRead += OnTagRead;
+        _readerManager.GpiChanged += OnGpiChanged;
 
         try
         {
@@ -78,12 +79,18 @@ public class TagEventService : BackgroundService
         finally
         {
             _readerManager.TagRead -= OnTagRead;
+            _readerManager.GpiChanged -= OnGpiChanged;
         }
     }
 
     private void OnTagRead(object? sender, TagReadEventArgs e)
     {
         _buffer.Add(e);
+    }
+
+    private void OnGpiChanged(object? sender, GpiChangedEventArgs e)
+    {
+        _ = _deviceClient.Events.PublishAsync("gpichanged", new { port = e.Port, state = e.State, timestamp = e.Timestamp });
     }
 
     private static object BuildTagPayload(TagReadEventArgs t)
