@@ -8,14 +8,13 @@ using R700Edge.Handlers;
 namespace R700Edge.Tests;
 
 /// <summary>
-/// Stands where the platform link would: records the state, logs and events the device sends,
+/// Stands where the platform link would: records the state and events the device sends,
 /// and serves the settings a test pushes.
 /// </summary>
 internal sealed class RecordingDeviceClient : IDeviceClient, IDeviceLogger, IEventPublisher, ISettingsManager
 {
     public ConcurrentQueue<(string Name, JsonElement Payload)> Published { get; } = new();
     public ConcurrentQueue<string> States { get; } = new();
-    public ConcurrentQueue<string> Logs { get; } = new();
     private JsonDocument? _settings;
 
     public Guid? DeviceId { get; } = Guid.NewGuid();
@@ -47,11 +46,7 @@ internal sealed class RecordingDeviceClient : IDeviceClient, IDeviceLogger, IEve
         return Task.CompletedTask;
     }
 
-    public Task LogAsync(DeviceLogLevel level, string message, string? source = null)
-    {
-        Logs.Enqueue($"{level} {source}: {message}");
-        return Task.CompletedTask;
-    }
+    public Task LogAsync(DeviceLogLevel level, string message, string? source = null) => Task.CompletedTask;
 
     public Task PublishAsync(string eventName, object payload, EventMetadata? metadata, CancellationToken cancellationToken = default)
     {
