@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
@@ -35,9 +34,6 @@ namespace Dravito.Device.Sdk.Abstractions
         /// </summary>
         Unadopted
     }
-}
-namespace Dravito.Device.Sdk.Abstractions
-{
     /// <summary>
     /// Represents the context for an action invocation
     /// </summary>

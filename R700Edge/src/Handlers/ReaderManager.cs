@@ -1,8 +1,5 @@
-using System.Text.Json;
 using Impinj.OctaneSdk;
-using Microsoft.Extensions.Configuration;
 using R700Edge.Models;
-using Dravito.Device.Sdk;
 using Dravito.Device.Sdk.Abstractions;
 
 namespace R700Edge.Handlers;

@@ -120,7 +120,7 @@ public class TagEventService : BackgroundService
             {
                 await _deviceClient.Events.PublishAsync("tagreads", new
                 {
-                    tags = tags.Select(t => (object)BuildTagPayload(t)).ToArray()
+                    tags = tags.Select(t => BuildTagPayload(t)).ToArray()
                 }, cancellationToken);
                 _logger.LogDebug("Published batched tag read event with {Count} tags", tags.Count);
                 _totalEventsSent++;
