@@ -5,9 +5,9 @@ using R700Edge.Handlers;
 namespace R700Edge.Tests;
 
 /// <summary>
-/// The reader's jobs through their handlers, ReaderManager and TagEventService, on the Octane stand-in.
+/// The reader's actions and events through their handlers, ReaderManager and TagEventService, on the Octane stand-in.
 /// </summary>
-public class ReaderJobTests
+public class ReaderActionTests
 {
     private static string? Data(ActionResult result, string name) =>
         JsonSerializer.SerializeToElement(result.Data).GetProperty(name).ToString();
